@@ -1,0 +1,27 @@
+using UserRoleManagement_API.DTOs.Requests;
+using UserRoleManagement_API.DTOs.Response;
+using UserRoleManagement_API.DTOs.ServiceResponse;
+using UserRoleManagement_API.Repository.Interfaces;
+using UserRoleManagement_API.Services.Interfaces;
+
+namespace UserRoleManagement_API.Services.Implementations
+{
+    public class MobileService : IMobileService
+    {
+        private readonly IMobileRepository _roleRepository;
+
+        public MobileService(IMobileRepository roleRepository) 
+        {
+            _roleRepository = roleRepository;
+        }
+
+        public async Task<ServiceResponse<List<ModuleModel>>> GetUserModules(UserMobileRequest request)
+        {
+            var result = await _roleRepository.GetUserModules(request);
+           
+            return  result;
+        }
+
+       
+    }
+}

@@ -1,0 +1,15 @@
+using UserRoleManagement_API.DTOs.Requests;
+using UserRoleManagement_API.DTOs.Response;
+using UserRoleManagement_API.DTOs.ServiceResponse;
+
+namespace UserRoleManagement_API.Services.Interfaces
+{
+    /// <summary>
+    /// Builds the module tree for a mobile user.
+    /// </summary>
+    public interface IMobileService
+    {
+        Task<ServiceResponse<List<ModuleModel>>> GetUserModules(UserMobileRequest request);
+    }
+
+}
