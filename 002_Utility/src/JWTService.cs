@@ -10,6 +10,8 @@ using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Text;
 
+namespace Utility;
+
 /// <summary>
 /// Issues, validates and reads back HS256 tokens whose custom claims mirror the public properties
 /// of JWTClaimsData, and looks up the matching active row in tblUserLogs.

@@ -9,5 +9,6 @@ namespace UserRoleManagement_API.Models
         public string UserRoleName { get; set; } = string.Empty;
         public bool IsActive { get; set; }
         public int InstituteID { get; set; }
+        public int isDefault { get; set; }
     }
 }

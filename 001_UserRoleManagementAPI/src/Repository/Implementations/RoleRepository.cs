@@ -88,12 +88,11 @@ namespace UserRoleManagement_API.Repository.Implementations
                         UserRoleName = userRole.UserRoleName,
                         IsActive = userRole.IsActive,
                         InstituteID = userRole.InstituteID,
+                        isDefault = userRole.isDefault,
                         EmployeeIDs = new List<int> { employeeID },
                     }, splitOn: "EmployeeID"
                 );
 
-                // The grouping key includes isDefault, but the mapping above never copies
-                // isDefault, so it is always its default value within the key.
                 var result = rolesWithPermissions
                     .GroupBy(rm => new { rm.RoleID, rm.UserRoleName, rm.IsActive,rm.InstituteID ,rm.isDefault })
                     .Select(g => new UserRoleWithPermissionsResponse
@@ -1296,7 +1295,7 @@ ORDER BY sm.SubModuleOrder;";
             try
             {
                 // 1. Fetch Role Details
-                var rolequery = @"SELECT top 1 RD.RoleID, UserRoleName, InstituteID,MP.ApplicationTypeID
+                var rolequery = @"SELECT top 1 RD.RoleID, UserRoleName, RD.InstituteID,MP.ApplicationTypeID
                                  FROM tblUserRole RD join tblUserRoleSettingMapping MP on RD.RoleID=MP.RoleID
 								   WHERE RD.UserRoleName  = @UserRoleName";
 

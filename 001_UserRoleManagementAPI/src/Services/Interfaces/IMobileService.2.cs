@@ -4,7 +4,7 @@ using UserRoleManagement_API.DTOs.ServiceResponse;
 
 namespace UserRoleManagement_API.Services.Interfaces
 {
-    public interface IMobileService
+    public partial interface IMobileService
     {
         /// <summary>
         /// Supplies the module list for the mobile app for the user described by the request.

@@ -7,9 +7,8 @@ namespace UserRoleManagement_API.Services.Interfaces
     /// <summary>
     /// Builds the module tree for a mobile user.
     /// </summary>
-    public interface IMobileService
+    public partial interface IMobileService
     {
-        Task<ServiceResponse<List<ModuleModel>>> GetUserModules(UserMobileRequest request);
     }
 
 }

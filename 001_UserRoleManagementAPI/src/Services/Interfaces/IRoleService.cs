@@ -7,7 +7,7 @@ namespace UserRoleManagement_API.Services.Interfaces
     /// <summary>
     /// Every call returns a ServiceResponse, and the controller branches on its Success flag.
     /// </summary>
-    public interface IRoleService
+    public partial interface IRoleService
     {
         Task<ServiceResponse<string>> SetRolePermission(SetRolePermissionRequest request);
         Task<ServiceResponse<List<UserRoleWithPermissionsResponse>>> GetAllUserRoles();
@@ -27,6 +27,10 @@ namespace UserRoleManagement_API.Services.Interfaces
 
         Task<ServiceResponse<GetRolebyID>> GetUserRolesbyId(GetUserRolesbyId request);
 
+        /// <summary>
+        /// Returns a ServiceResponse with a message, where the repository's delete returns only a
+        /// bool, so the outcome has to be wrapped here.
+        /// </summary>
         Task<ServiceResponse<string>> DeleteEmployeeFromRole(DeleteEmployeeFromRoleRequest request);
 
         Task<ServiceResponse<CreateNewRoleResponseManagement>> StudentModulesUpdates(Updatestudentmodulemodal request);

@@ -42,7 +42,7 @@ public class PushChannel
         // Each send reads the key file and fetches a new OAuth token, so a bulk send repeats this
         // work once per token.
         var accessToken = await GetTokenAsync();
-        var url = $"https://fcm.googleapis.com/v1/projects/{_opts.ProjectId}/messages:send";
+        var url = $"{_opts.FcmBaseAddress.TrimEnd('/')}/v1/projects/{_opts.ProjectId}/messages:send";
 
         // NOTE on payload shape: FCM v1 wants `message`, and data values MUST be
         // strings (no ints/booleans) or FCM 400s with no useful error.

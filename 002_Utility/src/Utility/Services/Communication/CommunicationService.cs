@@ -3,7 +3,6 @@ using Hangfire;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.SqlClient;
 using System.Text.RegularExpressions;
-using Utility.Services.Communications;
 
 namespace Utility.Services.Communication
 {
@@ -392,13 +391,13 @@ namespace Utility.Services.Communication
         }
         public async Task UpdateUserLogAsync(
             int userId,
-            int communicationId,
-            string? ContactID,
+            int commId,
+            string? deviceToken,
             Communications.Options.CommStatus status,
             DateTime? sentAt,
             string? errorMessage,
-            string? title,
-            string? body)
+            string? messageSubject,
+            string? messageBody)
         {
             await using var conn = new SqlConnection(_connStr);
             // The row is matched by user and communication. If a user appears twice in one
@@ -418,13 +417,13 @@ namespace Utility.Services.Communication
                 new
                 {
                     UserID = userId,
-                    CommunicationID = communicationId,
+                    CommunicationID = commId,
                     Status = (int)status,
-                    ContactID,
+                    ContactID = deviceToken,
                     SentAt = sentAt,
                     ErrorMessage = errorMessage,
-                    title,
-                    body
+                    title = messageSubject,
+                    body = messageBody
                 });
         }
     }

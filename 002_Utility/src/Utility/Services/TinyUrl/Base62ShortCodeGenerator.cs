@@ -12,4 +12,6 @@ public sealed class Base62ShortCodeGenerator : IShortCodeGenerator
     /// </summary>
     private const string Alphabet = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz";
 
+    public string Generate(int length) => RandomNumberGenerator.GetString(Alphabet, length);
+
 }
