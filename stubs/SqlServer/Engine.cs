@@ -207,7 +207,7 @@ public sealed partial class Session : IDisposable
             case PredicateSetStatement p:
                 if (p.Options.HasFlag(SetOptions.NoCount)) NoCount = p.IsOn;
                 return false;
-            case SetTransactionIsolationLevelStatement or SetCommandStatement or PrintStatement or UseStatement or CreateSchemaStatement:
+            case SetTransactionIsolationLevelStatement or SetCommandStatement or SetIdentityInsertStatement or PrintStatement or UseStatement or CreateSchemaStatement:
                 return false;
             case IfStatement i:
                 var branch = Test(i.Predicate) ? i.ThenStatement : i.ElseStatement;

@@ -189,10 +189,10 @@ public sealed class TdsConnection(TcpClient client, Database database)
                 case ResultSetEvent rs:
                     w.ColMetadata(rs);
                     foreach (var row in rs.Rows) w.Row(rs.Types, row);
-                    w.Done(done, (ushort)(more | 0x0010), rs.Rows.Count);
+                    w.Done(done, (ushort)(more | 0x0010), rs.Rows.Count, 0xC1);
                     break;
                 case CountEvent c:
-                    w.Done(done, (ushort)(more | (c.Count >= 0 ? 0x0010 : 0)), Math.Max(c.Count, 0));
+                    w.Done(done, (ushort)(more | (c.Count >= 0 ? 0x0010 : 0)), Math.Max(c.Count, 0), 0xC5);
                     break;
                 case ErrorEvent e:
                     failed = true;
@@ -331,11 +331,12 @@ public sealed class TokenWriter
 
     public void EnvChange(byte type, byte[] newValue, byte[] oldValue) => Token(0xE3, [type, .. newValue, .. oldValue]);
 
-    public void Done(byte token, ushort status, long count)
+    /// <summary>curCmd tells SqlClient whether the count is of selected rows (0xC1) or of changed ones.</summary>
+    public void Done(byte token, ushort status, long count, ushort curCmd = 0)
     {
         _ms.WriteByte(token);
         _ms.Write(BitConverter.GetBytes(status));
-        _ms.Write(BitConverter.GetBytes((ushort)0xC1));
+        _ms.Write(BitConverter.GetBytes(curCmd));
         _ms.Write(BitConverter.GetBytes(count));
     }
 
