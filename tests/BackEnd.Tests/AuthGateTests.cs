@@ -13,7 +13,7 @@ public sealed class AuthGateTests(ApiFixture api)
 
         var ok = await client.GetAsync("/Module/getDefaultRoles");
         Assert.Equal(HttpStatusCode.OK, ok.StatusCode);
-        Assert.Equal(["value1", "value2"], await ok.Content.ReadFromJsonAsync<string[]>());
+        Assert.Equal(["value1", "value2"], (await ok.Content.ReadFromJsonAsync<string[]>())!);
 
         await api.Db.Execute("UPDATE tblUserLogs SET IsActive = 0 WHERE UserId = 901 AND Institute_id = 901");
         var revoked = await client.GetAsync("/Module/getDefaultRoles");
