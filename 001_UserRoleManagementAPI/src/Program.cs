@@ -53,11 +53,11 @@ internal class Program
         app.UseSwaggerUI();
 
         // Middleware + JWT + CORS
+        app.UseTraceLogger("UserRoleManagement");
         app.UseCors("AllowAllOrigins");
         app.UseHttpsRedirection();
         app.UseAuthorization();
         app.UseJwtMiddleware();
-        app.UseTraceLogger("UserRoleManagement");
 
         app.MapControllers();
 
