@@ -22,16 +22,32 @@ public sealed class SqlError(string message, int number = 50000) : Exception(mes
     public int Number { get; } = number;
 }
 
-public sealed partial class Database(string file)
+public sealed partial class Database
 {
     private readonly Dictionary<string, Session> _appLocks = new(StringComparer.OrdinalIgnoreCase);
+    private readonly string file;
+
+    public Database(string file)
+    {
+        this.file = file;
+        Delete();
+        using var db = Open();
+        foreach (var sql in Catalog.SysTables.Split(';'))
+        {
+            using var cmd = db.CreateCommand();
+            cmd.CommandText = sql;
+            cmd.ExecuteNonQuery();
+        }
+    }
+
+    public Catalog Catalog { get; } = new();
 
     public SqliteConnection Open()
     {
         var db = new SqliteConnection($"Data Source={file};Pooling=False;Default Timeout=60");
         db.Open();
         using var cmd = db.CreateCommand();
-        cmd.CommandText = "PRAGMA journal_mode=WAL; PRAGMA busy_timeout=60000;";
+        cmd.CommandText = "PRAGMA journal_mode=WAL; PRAGMA synchronous=NORMAL; PRAGMA busy_timeout=60000;";
         cmd.ExecuteNonQuery();
         return db;
     }
@@ -87,6 +103,7 @@ public sealed partial class Session : IDisposable
     private List<Event> _events = new();
     private long _rowCount;
     private string? _lastError;
+    private readonly List<string> _transactionLocks = new();
     private int _lastErrorNumber;
 
     public bool InTransaction { get; private set; }
@@ -103,6 +120,12 @@ public sealed partial class Session : IDisposable
         _db.CreateFunction("NEWID", () => Guid.NewGuid().ToString(), isDeterministic: false);
         _db.CreateFunction("ERROR_MESSAGE", () => _lastError, isDeterministic: false);
         _db.CreateFunction("ERROR_NUMBER", () => (long)_lastErrorNumber, isDeterministic: false);
+        _db.CreateFunction("ERROR_SEVERITY", () => 16L, isDeterministic: false);
+        _db.CreateFunction("ERROR_STATE", () => 1L, isDeterministic: false);
+        _db.CreateFunction("QUOTENAME", (string? name) => name == null ? null : "[" + name.Replace("]", "]]") + "]");
+        _db.CreateFunction("SCHEMA_NAME", (long id) => id >= 1 && id <= database.Catalog.Schemas.Count ? database.Catalog.Schemas[(int)id - 1] : null, isDeterministic: false);
+        _db.CreateFunction("OBJECT_ID", (string name) =>
+            database.Catalog.Tables.TryGetValue(string.Join(".", name.Split('.').Select(Rewriter.Unbracket).Where(p => !p.Equals("dbo", StringComparison.OrdinalIgnoreCase))), out var t) ? t.ObjectId : (long?)null, isDeterministic: false);
         _db.CreateFunction("DATEADD", (string unit, double n, string? date) => date == null ? null : ToText(Add(unit, n, Parse(date))));
         _db.CreateFunction("DATEDIFF", (string unit, string? a, string? b) => a == null || b == null ? (long?)null : Diff(unit, Parse(a), Parse(b)));
     }
@@ -134,14 +157,19 @@ public sealed partial class Session : IDisposable
     {
         if (!InTransaction) return $"The {verb} TRANSACTION request has no corresponding BEGIN TRANSACTION.";
         InTransaction = false;
+        foreach (var resource in _transactionLocks) _database.ReleaseAppLock(resource, this);
+        _transactionLocks.Clear();
         try { Exec(verb); return null; }
         catch (SqliteException e) { return e.Message; }
     }
 
     // ── Batches and procedures ──────────────────────────────────────────────
 
+    private static readonly bool s_trace = Environment.GetEnvironmentVariable("STANDIN_TRACE") == "1";
+
     public List<Event> Run(string sql, Dictionary<string, object?> parameters)
     {
+        if (s_trace) Console.Error.WriteLine($"[{GetHashCode()}] {sql.Trim()}");
         var (vars, stringVars, events) = (_vars, _stringVars, _events);
         _vars = new(StringComparer.OrdinalIgnoreCase);
         _stringVars = new(StringComparer.OrdinalIgnoreCase);
@@ -155,14 +183,18 @@ public sealed partial class Session : IDisposable
                 if (ExecuteAll(batch.Statements)) break;
         }
         catch (SqlError e) { _events.Add(new ErrorEvent(e.Message, e.Number)); }
-        catch (SqliteException e) { _events.Add(new ErrorEvent(e.Message)); }
+        catch (Exception e) { _events.Add(new ErrorEvent(e.Message)); }
+        foreach (var table in _tableVariables) Exec($"DROP TABLE IF EXISTS temp.{Rewriter.Quote(table)}");
+        _tableVariables.Clear();
         var result = _events;
+        if (s_trace) foreach (var e in result.OfType<ErrorEvent>()) Console.Error.WriteLine($"[{GetHashCode()}] ERROR {e.Message}");
         (_vars, _stringVars, _events) = (vars, stringVars, events);
         return result;
     }
 
     public List<Event> RunProcedure(string name, List<(string Name, object? Value)> parameters)
     {
+        if (s_trace) Console.Error.WriteLine($"[{GetHashCode()}] EXEC {name} {string.Join(", ", parameters.Select(p => p.Name + "=" + p.Value))}");
         var args = parameters.ToDictionary(p => p.Name.TrimStart('@'), p => p.Value, StringComparer.OrdinalIgnoreCase);
         try { return [new ReturnStatusEvent(Procedure(name, args))]; }
         catch (SqlError e) { return [new ErrorEvent(e.Message, e.Number)]; }
@@ -173,8 +205,11 @@ public sealed partial class Session : IDisposable
         switch (name.Split('.')[^1].Trim('[', ']').ToLowerInvariant())
         {
             case "sp_getapplock":
-                return _database.GetAppLock(Convert.ToString(args["Resource"])!, this,
-                    args.TryGetValue("LockTimeout", out var t) && t != null ? Convert.ToInt32(t) : -1);
+                var resource = Convert.ToString(args["Resource"])!;
+                var status = _database.GetAppLock(resource, this, args.TryGetValue("LockTimeout", out var t) && t != null ? Convert.ToInt32(t) : -1);
+                if (status == 0 && InTransaction && !"Session".Equals(args.GetValueOrDefault("LockOwner") as string, StringComparison.OrdinalIgnoreCase))
+                    _transactionLocks.Add(resource);
+                return status;
             case "sp_releaseapplock":
                 return _database.ReleaseAppLock(Convert.ToString(args["Resource"]), this);
             default:
@@ -207,7 +242,7 @@ public sealed partial class Session : IDisposable
             case PredicateSetStatement p:
                 if (p.Options.HasFlag(SetOptions.NoCount)) NoCount = p.IsOn;
                 return false;
-            case SetTransactionIsolationLevelStatement or SetCommandStatement or SetIdentityInsertStatement or PrintStatement or UseStatement or CreateSchemaStatement:
+            case SetTransactionIsolationLevelStatement or SetCommandStatement or SetIdentityInsertStatement or PrintStatement or UseStatement:
                 return false;
             case IfStatement i:
                 var branch = Test(i.Predicate) ? i.ThenStatement : i.ElseStatement;
@@ -220,7 +255,7 @@ public sealed partial class Session : IDisposable
                 return false;
             case TryCatchStatement t:
                 try { return ExecuteAll(t.TryStatements.Statements); }
-                catch (Exception e) when (e is SqlError or SqliteException)
+                catch (Exception e)
                 {
                     _lastError = e.Message;
                     _lastErrorNumber = e is SqlError se ? se.Number : 50000;
@@ -249,21 +284,42 @@ public sealed partial class Session : IDisposable
             case ExecuteStatement ex:
                 Exec(ex.ExecuteSpecification);
                 return false;
-            case CreateTableStatement c:
-                Exec(CreateTable(c));
+            case CreateTableStatement or CreateIndexStatement or DropIndexStatement or DropTableStatement or AlterTableStatement
+                or CreateSchemaStatement or DeclareTableVariableStatement:
+                Ddl(s);
                 return false;
-            case CreateIndexStatement ci:
-                Exec($"CREATE {(ci.Unique ? "UNIQUE " : "")}INDEX {Rewriter.Quote(Name(ci.OnName) + "." + ci.Name.Value)} ON {Rewriter.Quote(Name(ci.OnName))} ({string.Join(", ", ci.Columns.Select(c => Rewriter.Quote(c.Column.MultiPartIdentifier.Identifiers[^1].Value)))})");
+            case MergeStatement m:
+                Merge(m.MergeSpecification);
                 return false;
             case SelectStatement sel when sel.QueryExpression is QuerySpecification q && q.SelectElements.Any(e => e is SelectSetVariable):
                 var rows = Exec(Render(sel)).Rows;
                 _rowCount = rows.Count;
-                if (rows.Count > 0)
+                foreach (var row in rows)
                     for (var k = 0; k < q.SelectElements.Count; k++)
-                        _vars[((SelectSetVariable)q.SelectElements[k]).Variable.Name] = rows[^1][k];
+                    {
+                        var set = (SelectSetVariable)q.SelectElements[k];
+                        var old = _vars.GetValueOrDefault(set.Variable.Name);
+                        _vars[set.Variable.Name] = set.AssignmentKind != AssignmentKind.AddEquals ? row[k]
+                            : old is string || row[k] is string ? Convert.ToString(old, CultureInfo.InvariantCulture) + Convert.ToString(row[k], CultureInfo.InvariantCulture)
+                            : Convert.ToDouble(old ?? 0) + Convert.ToDouble(row[k] ?? 0);
+                    }
                 return false;
             default:
                 var result = Exec(Render(s));
+                var into = s switch
+                {
+                    InsertStatement i => i.InsertSpecification.OutputIntoClause,
+                    UpdateStatement u => u.UpdateSpecification.OutputIntoClause,
+                    DeleteStatement d => d.DeleteSpecification.OutputIntoClause,
+                    _ => null
+                };
+                if (into != null)
+                {
+                    var table = into.IntoTable is VariableTableReference v ? Rewriter.TableVariable(v.Variable.Name) : Name(((NamedTableReference)into.IntoTable).SchemaObject);
+                    var columns = into.IntoTableColumns.Count > 0 ? "(" + string.Join(", ", into.IntoTableColumns.Select(c => Rewriter.Quote(c.MultiPartIdentifier.Identifiers[^1].Value))) + ")" : "";
+                    foreach (var row in result.Rows) Insert(table, columns, row);
+                    result = (Array.Empty<string>(), Array.Empty<ColType>(), result.Rows, result.Records);
+                }
                 if (result.Names.Length > 0)
                 {
                     _events.Add(new ResultSetEvent(result.Names, result.Types, result.Rows));
@@ -311,45 +367,9 @@ public sealed partial class Session : IDisposable
         if (error != null) throw new SqlError(error, 3902);
     }
 
-    private static string Name(SchemaObjectName n) =>
+    public static string Name(SchemaObjectName n) =>
         n.SchemaIdentifier == null || n.SchemaIdentifier.Value.Equals("dbo", StringComparison.OrdinalIgnoreCase)
             ? n.BaseIdentifier.Value : n.SchemaIdentifier.Value + "." + n.BaseIdentifier.Value;
-
-    /// <summary>
-    /// CREATE TABLE for SQLite: the T-SQL type name stays as the declared type (it types the result
-    /// columns), text compares without case as SQL Server's default collation does, and an IDENTITY
-    /// column becomes the rowid ("INTEGER" for int, "integer" for bigint, which SQLite treats alike).
-    /// </summary>
-    private string CreateTable(CreateTableStatement c)
-    {
-        var columns = c.Definition.ColumnDefinitions;
-        var identity = columns.FirstOrDefault(col => col.IdentityOptions != null);
-        var parts = new List<string>();
-        foreach (var col in columns)
-        {
-            if (col.DataType == null) continue;
-            var type = col.DataType.Name.BaseIdentifier.Value.ToUpperInvariant();
-            var def = Rewriter.Quote(col.ColumnIdentifier.Value) + " ";
-            if (col == identity) def += (type == "BIGINT" ? "integer" : "INTEGER") + " PRIMARY KEY AUTOINCREMENT";
-            else
-            {
-                def += type;
-                if (col.Constraints.OfType<NullableConstraintDefinition>().Any(n => !n.Nullable)) def += " NOT NULL";
-                var unique = col.Constraints.OfType<UniqueConstraintDefinition>().FirstOrDefault();
-                if (unique != null) def += unique.IsPrimaryKey ? " PRIMARY KEY" : " UNIQUE";
-                if (Rewriter.TypeName(col.DataType) == "TEXT") def += " COLLATE NOCASE";
-            }
-            if (col.DefaultConstraint != null) def += " DEFAULT (" + Render(col.DefaultConstraint.Expression) + ")";
-            parts.Add(def);
-        }
-        foreach (var u in c.Definition.TableConstraints.OfType<UniqueConstraintDefinition>())
-        {
-            var keys = u.Columns.Select(k => k.Column.MultiPartIdentifier.Identifiers[^1].Value).ToList();
-            if (identity != null && keys.Count == 1 && keys[0].Equals(identity.ColumnIdentifier.Value, StringComparison.OrdinalIgnoreCase)) continue;
-            parts.Add((u.IsPrimaryKey && identity == null ? "PRIMARY KEY" : "UNIQUE") + " (" + string.Join(", ", keys.Select(Rewriter.Quote)) + ")");
-        }
-        return $"CREATE TABLE {Rewriter.Quote(Name(c.SchemaObjectName))} ({string.Join(", ", parts)})";
-    }
 
     // ── Expressions ─────────────────────────────────────────────────────────
 
@@ -377,6 +397,8 @@ public sealed partial class Session : IDisposable
 
     private (string[] Names, ColType[] Types, List<object?[]> Rows, int Records) Exec(string sql)
     {
+        if (sql.Contains("\"sys.", StringComparison.OrdinalIgnoreCase) || sql.Contains("\"INFORMATION_SCHEMA.", StringComparison.OrdinalIgnoreCase))
+            RefreshSystemTables();
         using var cmd = _db.CreateCommand();
         cmd.CommandText = sql;
         foreach (Match m in VariableRx().Matches(StringLiteralRx().Replace(sql, "''")))
@@ -386,7 +408,7 @@ public sealed partial class Session : IDisposable
                 throw new SqlError($"Must declare the scalar variable \"{m.Value}\".", 137);
             cmd.Parameters.AddWithValue(m.Value, ToSqlite(value));
         }
-        using var reader = cmd.ExecuteReader();
+        using var reader = s_trace ? TraceErrors(cmd) : cmd.ExecuteReader();
         var n = reader.FieldCount;
         var names = Enumerable.Range(0, n).Select(reader.GetName).ToArray();
         var decls = new string[n];
@@ -409,6 +431,12 @@ public sealed partial class Session : IDisposable
                 foreach (var row in rows) row[i] = row[i] is string s && DateTime.TryParse(s, CultureInfo.InvariantCulture, out var dt) ? dt : null;
         }
         return (names, types, rows, reader.RecordsAffected);
+    }
+
+    private static SqliteDataReader TraceErrors(SqliteCommand cmd)
+    {
+        try { return cmd.ExecuteReader(); }
+        catch (SqliteException) { Console.Error.WriteLine("SQLite text: " + cmd.CommandText); throw; }
     }
 
     private static ColType TypeOf(string decl, List<object?[]> rows, int i)

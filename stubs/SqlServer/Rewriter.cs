@@ -35,15 +35,19 @@ public sealed partial class Rewriter : TSqlFragmentVisitor
         return r.Emit(f.FirstTokenIndex, f.LastTokenIndex).TrimEnd().TrimEnd(';') + r._suffix;
     }
 
+    /// <summary>The temporary table that stands for a table variable.</summary>
+    public static string TableVariable(string name) => "tv_" + name.TrimStart('@').ToLowerInvariant();
+
     public static string Quote(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
 
     public static string Unbracket(string text) =>
         text.StartsWith('[') ? text[1..^1].Replace("]]", "]") : text.StartsWith('"') ? text[1..^1].Replace("\"\"", "\"") : text;
 
     /// <summary>A T-SQL type reduced to the SQLite type name that gives the same affinity.</summary>
-    public static string TypeName(DataTypeReference type)
+    public static string TypeName(DataTypeReference type) => Affinity(type.Name.BaseIdentifier.Value.ToUpperInvariant());
+
+    public static string Affinity(string name)
     {
-        var name = type.Name.BaseIdentifier.Value.ToUpperInvariant();
         if (name.Contains("INT") || name == "BIT") return "INTEGER";
         if (name.Contains("CHAR") || name.Contains("TEXT") || name is "UNIQUEIDENTIFIER" or "XML" or "SYSNAME") return "TEXT";
         if (name.Contains("BINARY") || name == "IMAGE") return "BLOB";
@@ -165,16 +169,81 @@ public sealed partial class Rewriter : TSqlFragmentVisitor
             _replace[node.BaseIdentifier.FirstTokenIndex] = Quote(schema + "." + node.BaseIdentifier.Value);
     }
 
-    public override void Visit(OutputClause node) => _finish.Add(() =>
+    public override void Visit(OutputClause node) => Returning(node, node.SelectColumns);
+
+    public override void Visit(OutputIntoClause node) => Returning(node, node.SelectColumns);
+
+    private void Returning(TSqlFragment clause, IList<SelectElement> columns) => _finish.Add(() =>
     {
-        _suffix = " RETURNING " + OutputPrefix().Replace(string.Join(", ", node.SelectColumns.Select(Emit)), "");
-        Delete(node);
+        _suffix = " RETURNING " + OutputPrefix().Replace(string.Join(", ", columns.Select(Emit)), "");
+        Delete(clause);
     });
+
+    public override void Visit(VariableTableReference node) =>
+        _replace[node.Variable.FirstTokenIndex] = Quote(TableVariable(node.Variable.Name));
 
     public override void Visit(DeleteSpecification node)
     {
-        if (_t[Next(node.FirstTokenIndex)].TokenType != TSqlTokenType.From && node.FromClause == null)
+        var hasFrom = _t[Previous(node.Target.FirstTokenIndex)].TokenType == TSqlTokenType.From;
+        if (!hasFrom && node.FromClause == null && node.TopRowFilter == null)
             Append(_before, node.Target.FirstTokenIndex, "FROM ");
+        Target(node, node.Target, node.FromClause, node.TopRowFilter, node.WhereClause, hasFrom ? "" : "FROM ");
+    }
+
+    public override void Visit(UpdateSpecification node) =>
+        Target(node, node.Target, node.FromClause, node.TopRowFilter, node.WhereClause, "");
+
+    /// <summary>
+    /// UPDATE/DELETE alias ... FROM table alias becomes UPDATE/DELETE FROM table AS alias, and
+    /// TOP (n) becomes a rowid IN (... LIMIT n) condition, as SQLite has neither form.
+    /// </summary>
+    private void Target(TSqlFragment node, TableReference target, FromClause? from, TopRowFilter? top, WhereClause? where, string keyword)
+    {
+        var aliased = from is { TableReferences: [NamedTableReference { Alias: { } alias } table] }
+            && target is NamedTableReference t && t.SchemaObject.Identifiers.Count == 1
+            && t.SchemaObject.BaseIdentifier.Value.Equals(alias.Value, StringComparison.OrdinalIgnoreCase) ? table : null;
+        if (aliased == null && top == null) return;
+        _finish.Add(() =>
+        {
+            var named = aliased ?? (NamedTableReference)target;
+            var name = Emit(named.SchemaObject) + (named.Alias == null ? "" : " AS " + Quote(named.Alias.Value));
+            var limit = top == null ? null : Emit(top.Expression);
+            if (top != null) Delete(top);
+            if (aliased != null) Delete(from!);
+            Delete(target);
+            _replace[target.FirstTokenIndex] = keyword + name;
+            if (limit == null) return;
+            var filter = $"rowid IN (SELECT rowid FROM {name}";
+            if (where?.SearchCondition is { } condition)
+            {
+                Append(_before, condition.FirstTokenIndex, filter + " WHERE ");
+                Append(_after, condition.LastTokenIndex, $" LIMIT {limit})");
+            }
+            else Append(_after, node.LastTokenIndex, $" WHERE {filter} LIMIT {limit})");
+        });
+    }
+
+    public override void Visit(InlineDerivedTable node)
+    {
+        if (node.Columns.Count == 0) return;
+        _finish.Add(() =>
+        {
+            // SELECT ... UNION ALL SELECT ..., as SQLite's VALUES can't refer to outer columns.
+            var rows = node.RowValues.Select(r => "SELECT " + string.Join(", ", r.ColumnValues.Select((v, i) => Emit(v) + " AS " + Quote(node.Columns[i].Value)))).ToList();
+            Delete(node);
+            _replace[node.FirstTokenIndex] = $"({string.Join(" UNION ALL ", rows)}) AS {Quote(node.Alias.Value)}";
+        });
+    }
+
+    public override void Visit(PrimaryExpression node)
+    {
+        if (node.Collation != null) Delete(Previous(node.Collation.FirstTokenIndex), node.Collation.LastTokenIndex);
+    }
+
+    public override void Visit(StatementWithCtesAndXmlNamespaces node)
+    {
+        if (node.OptimizerHints.Count > 0)
+            Delete(Previous(Previous(node.OptimizerHints[0].FirstTokenIndex)), Next(node.OptimizerHints[^1].LastTokenIndex));
     }
 
     public override void Visit(BinaryExpression node)

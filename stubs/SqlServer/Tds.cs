@@ -19,8 +19,9 @@ public sealed class TdsConnection(TcpClient client, Database database)
         {
             while (true)
             {
-                var (type, message) = await ReadMessage();
+                var (type, status, message) = await ReadMessage();
                 if (message == null) return;
+                if ((status & 0x08) != 0) session.Reset();
                 var w = new TokenWriter();
                 switch (type)
                 {
@@ -40,20 +41,20 @@ public sealed class TdsConnection(TcpClient client, Database database)
         finally { client.Dispose(); }
     }
 
-    private async Task<(byte, byte[]?)> ReadMessage()
+    private async Task<(byte Type, byte Status, byte[]? Message)> ReadMessage()
     {
         var body = new MemoryStream();
         var header = new byte[8];
-        byte type = 0;
+        byte type = 0, status = 0;
         while (true)
         {
-            if (!await ReadExactly(header)) return (0, null);
-            type = header[0];
+            if (!await ReadExactly(header)) return (0, 0, null);
+            if (body.Length == 0) (type, status) = (header[0], header[1]);
             var length = BinaryPrimitives.ReadUInt16BigEndian(header.AsSpan(2));
             var data = new byte[length - 8];
-            if (!await ReadExactly(data)) return (0, null);
+            if (!await ReadExactly(data)) return (0, 0, null);
             body.Write(data);
-            if ((header[1] & 0x01) != 0) return (type, body.ToArray());
+            if ((header[1] & 0x01) != 0) return (type, status, body.ToArray());
         }
     }
 
