@@ -39,7 +39,7 @@ public class EmailClient
             },
             content = new { subject = message.Content.Subject, plainText = message.Content.PlainText, html = message.Content.Html }
         });
-        var res = await SendSignedAsync(HttpMethod.Post, new Uri(_endpoint, $"emails:send?api-version={ApiVersion}"), body, cancellationToken);
+        var res = await SendSignedAsync(HttpMethod.Post, new Uri(_endpoint, $"./emails:send?api-version={ApiVersion}"), body, cancellationToken);
         var result = await ReadResultAsync(res, cancellationToken);
 
         if (wait == WaitUntil.Completed && res.Headers.TryGetValues("Operation-Location", out var locations))

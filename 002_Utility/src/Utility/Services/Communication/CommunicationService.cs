@@ -369,9 +369,9 @@ namespace Utility.Services.Communication
                     request.UserTypeID,
                     request.Title,
                     request.Body,
-                    request.AcademicYearCode,
+                    AcadamicYear = request.AcademicYearCode,
                     channelId,  // THIS dispatch channel
-                    request.ScheduledAt,
+                    ScheduleAt = request.ScheduledAt,
                     request.CreatedBy
                 });
 
