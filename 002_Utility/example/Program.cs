@@ -54,5 +54,3 @@ app.MapPost("/notifications", async (NotificationRequest request, ICommunication
     Results.Ok(await communications.TriggerNotification(request)));
 
 app.Run();
-
-public partial class Program;

@@ -114,5 +114,5 @@ app.MapPost("/v1/projects/{project}/messages:send", async (string project, HttpR
     return Results.Json(new { name = $"projects/{project}/messages/{Guid.NewGuid():N}" });
 });
 
-Console.WriteLine($"Providers stand-in listening on http://127.0.0.1:{port}");
+app.Lifetime.ApplicationStarted.Register(() => Console.WriteLine($"Providers stand-in listening on http://127.0.0.1:{port}"));
 app.Run();

@@ -411,16 +411,12 @@ public sealed partial class Session : IDisposable
         using var reader = s_trace ? TraceErrors(cmd) : cmd.ExecuteReader();
         var n = reader.FieldCount;
         var names = Enumerable.Range(0, n).Select(reader.GetName).ToArray();
-        var decls = new string[n];
+        var decls = Enumerable.Range(0, n).Select(reader.GetDataTypeName).ToArray();
         var rows = new List<object?[]>();
         while (reader.Read())
         {
             var row = new object?[n];
-            for (var i = 0; i < n; i++)
-            {
-                row[i] = reader.IsDBNull(i) ? null : reader.GetValue(i);
-                if (rows.Count == 0) decls[i] = reader.GetDataTypeName(i);
-            }
+            for (var i = 0; i < n; i++) row[i] = reader.IsDBNull(i) ? null : reader.GetValue(i);
             rows.Add(row);
         }
         var types = new ColType[n];
@@ -453,10 +449,10 @@ public sealed partial class Session : IDisposable
             return ColType.Float;
         }
         var values = rows.Select(r => r[i]).Where(v => v != null).ToList();
-        return values.FirstOrDefault() switch
+        return (upper is "INTEGER" or "REAL" or "TEXT" ? upper : values.FirstOrDefault()) switch
         {
-            long => values.All(v => v is long l && l is >= int.MinValue and <= int.MaxValue) ? ColType.Int : ColType.BigInt,
-            double => ColType.Float,
+            "INTEGER" or long => values.All(v => v is long l && l is >= int.MinValue and <= int.MaxValue) ? ColType.Int : ColType.BigInt,
+            "REAL" or double => ColType.Float,
             byte[] => ColType.VarBinary,
             _ => ColType.NVarChar
         };

@@ -42,4 +42,18 @@ public sealed class JwtServiceTests
         Assert.Null(jwt.ValidateToken(Service("another-key-for-tests-that-is-32-characters-long").GenerateJWT(claims)));
         Assert.Throws<InvalidOperationException>(() => Service("short").GenerateJWT(claims));
     }
+
+    [Fact]
+    public void UserContextMapsTheClaimsOfAnAuthenticatedUserOnly()
+    {
+        var jwt = Service();
+        var identity = new ClaimsIdentity([new Claim("UserID", "7"), new Claim("UserTypeID", "x"), new Claim("AcadamicYearCode", "2026-27")], "jwt");
+        var context = new Microsoft.AspNetCore.Http.DefaultHttpContext { User = new ClaimsPrincipal(identity) };
+
+        var user = jwt.GetUserContext(context)!;
+        Assert.Equal((7, 0, (int?)null, "2026-27"), (user.UserID, user.UserTypeID, user.InstituteID, user.AcadamicYearCode));
+        Assert.Null(jwt.GetUserContext(new Microsoft.AspNetCore.Http.DefaultHttpContext()));
+        Assert.Equal(88, jwt.GenerateRefreshToken().Length);
+        Assert.NotEqual(jwt.GenerateRefreshToken(), jwt.GenerateRefreshToken());
+    }
 }

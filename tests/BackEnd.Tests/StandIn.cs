@@ -17,18 +17,33 @@ public sealed class StandIn : IDisposable
 
     public StandIn()
     {
+        var port = FreePort();
+        _process = Launch("SqlServer.dll", port.ToString(),
+            Path.Combine(Root, "002_Utility/db/schema.sql"), Path.Combine(Root, "001_UserRoleManagementAPI/db/schema.sql"));
+        ConnectionString = $"Server=127.0.0.1,{port};Database=BackEnd;User Id=sa;Password=stand-in;Encrypt=False;TrustServerCertificate=True";
+    }
+
+    public static int FreePort()
+    {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
+        return port;
+    }
+
+    /// <summary>Starts a stand-in built beside the tests and waits until it says it is listening.</summary>
+    public static Process Launch(string dll, params string[] args)
+    {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-        foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "SqlServer.dll"), port.ToString(),
-                     Path.Combine(Root, "002_Utility/db/schema.sql"), Path.Combine(Root, "001_UserRoleManagementAPI/db/schema.sql") })
-            start.ArgumentList.Add(arg);
-        _process = Process.Start(start)!;
-        if (_process.StandardOutput.ReadLine()?.Contains("listening") != true)
-            throw new InvalidOperationException("SQL Server stand-in did not start");
-        ConnectionString = $"Server=127.0.0.1,{port};Database=BackEnd;User Id=sa;Password=stand-in;Encrypt=False;TrustServerCertificate=True";
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
+        foreach (var arg in args) start.ArgumentList.Add(arg);
+        var process = Process.Start(start)!;
+        string? line;
+        while ((line = process.StandardOutput.ReadLine()) != null && !line.Contains("listening")) { }
+        if (line == null) throw new InvalidOperationException($"{dll} did not start");
+        Task.Run(() => { while (process.StandardOutput.ReadLine() != null) { } });
+        return process;
     }
 
     public string ConnectionString { get; }
