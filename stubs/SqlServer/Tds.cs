@@ -9,7 +9,6 @@ namespace SqlServerStandIn;
 public sealed class TdsConnection(TcpClient client, Database database)
 {
     private const int PacketSize = 4096;
-    private static readonly byte[] Collation = [0x09, 0x04, 0xD0, 0x00, 0x34];
     private readonly NetworkStream _stream = client.GetStream();
 
     public async Task Serve()
@@ -23,15 +22,24 @@ public sealed class TdsConnection(TcpClient client, Database database)
                 if (message == null) return;
                 if ((status & 0x08) != 0) session.Reset();
                 var w = new TokenWriter();
-                switch (type)
+                try
                 {
-                    case 0x12: await Send(0x04, PreloginResponse()); continue;
-                    case 0x10: Login(w); break;
-                    case 0x01: Batch(session, message, w); break;
-                    case 0x03: Rpc(session, message, w); break;
-                    case 0x0E: Transaction(session, message, w); break;
-                    case 0x06: w.Done(0xFD, 0x0020, 0); break;
-                    default: w.Error($"Unsupported TDS message type {type}", 50000); w.Done(0xFD, 0x0002, 0); break;
+                    switch (type)
+                    {
+                        case 0x12: await Send(0x04, PreloginResponse()); continue;
+                        case 0x10: Login(w); break;
+                        case 0x01: Batch(session, message, w); break;
+                        case 0x03: Rpc(session, message, w); break;
+                        case 0x0E: Transaction(session, message, w); break;
+                        case 0x06: w.Done(0xFD, 0x0020, 0); break;
+                        default: throw new NotSupportedException($"Unsupported TDS message type {type}");
+                    }
+                }
+                catch (Exception e) when (e is NotSupportedException or ArgumentException or IndexOutOfRangeException)
+                {
+                    w = new TokenWriter();
+                    w.Error(e.Message, 50000);
+                    w.Done(0xFD, 0x0002, 0);
                 }
                 await Send(0x04, w.ToArray());
             }
@@ -104,7 +112,7 @@ public sealed class TdsConnection(TcpClient client, Database database)
     private static void Login(TokenWriter w)
     {
         w.EnvChange(1, w.BVarChar("master"), w.BVarChar("master"));
-        w.EnvChange(7, [5, .. Collation], [0]);
+        w.EnvChange(7, [5, .. TokenWriter.Collation], [0]);
         w.EnvChange(4, w.BVarChar(PacketSize.ToString()), w.BVarChar(PacketSize.ToString()));
         var ack = new MemoryStream();
         ack.WriteByte(1);
@@ -317,7 +325,7 @@ public sealed class TdsConnection(TcpClient client, Database database)
 public sealed class TokenWriter
 {
     private readonly MemoryStream _ms = new();
-    private static readonly byte[] Collation = [0x09, 0x04, 0xD0, 0x00, 0x34];
+    public static readonly byte[] Collation = [0x09, 0x04, 0xD0, 0x00, 0x34];
 
     public byte[] ToArray() => _ms.ToArray();
 
