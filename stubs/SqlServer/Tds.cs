@@ -189,11 +189,10 @@ public sealed class TdsConnection(TcpClient client, Database database)
         byte done = inProc ? (byte)0xFF : (byte)0xFD;
         var failed = false;
         int? status = null;
-        var list = events.ToList();
-        for (var i = 0; i < list.Count; i++)
+        const ushort more = 0x0001; // a closing DONE or DONEPROC always follows
+        foreach (var e in events)
         {
-            var more = (ushort)(inProc || i < list.Count - 1 || !last ? 0x0001 : 0);
-            switch (list[i])
+            switch (e)
             {
                 case ResultSetEvent rs:
                     w.ColMetadata(rs);
@@ -203,9 +202,9 @@ public sealed class TdsConnection(TcpClient client, Database database)
                 case CountEvent c:
                     w.Done(done, (ushort)(more | (c.Count >= 0 ? 0x0010 : 0)), Math.Max(c.Count, 0), 0xC5);
                     break;
-                case ErrorEvent e:
+                case ErrorEvent error:
                     failed = true;
-                    w.Error(e.Message, e.Number);
+                    w.Error(error.Message, error.Number);
                     break;
                 case ReturnStatusEvent s:
                     status = s.Status;
