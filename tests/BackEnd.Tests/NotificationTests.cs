@@ -61,7 +61,8 @@ public sealed class NotificationTests(ExampleFixture example)
         Assert.Equal(["Asha", "Green Valley", "Asha"], whatsApp["parameters"]!.AsArray().Select(p => (string)p!));
         Assert.Equal("1555000", (string)whatsApp["from"]!);
         Assert.Contains(example.Records("push"), m => (string)m["message"]!["token"]! == "fcm-71");
-        Assert.Contains(example.Records("email"), m => (string)m["recipients"]!["to"]![0]!["address"]! == "asha@school.example");
+        var email = example.Records("email").Single(m => (string)m["recipients"]!["to"]![0]!["address"]! == "asha@school.example");
+        Assert.Equal("Hi Asha of Green Valley, Asha: today", (string)email["content"]!["plainText"]!);
     }
 
     [Fact]

@@ -60,7 +60,7 @@ public partial class TriggerUserSendJob
         // Placeholders are resolved before the contact check, so the Skipped log row also stores
         // the filled-in body. WhatsApp is left out here because it resolves its own values below
         // and needs the raw placeholders to build its parameter list.
-        if (channel != CommChannel.Email && channel != CommChannel.WhatsApp)
+        if (channel != CommChannel.WhatsApp)
         {
             if (request.Template.Description != null)
                 request.Template.Description = await GetVariables(request.Template.Description,
