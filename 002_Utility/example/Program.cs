@@ -14,6 +14,7 @@ builder.Services.AddTinyUrlServices(builder.Configuration);
 builder.Services.AddJwtServices();
 builder.Services.AddSingleton<EmailService>();
 builder.Services.AddCommunicationServices(builder.Configuration);
+builder.Services.AddValidation();
 
 var app = builder.Build();
 app.UseExceptionMiddleware();

@@ -41,7 +41,7 @@ public sealed class ExampleTests(ExampleFixture example)
     }
 
     [Fact]
-    public async Task ShortenReusesTheCodeOfTheSameUrlAndTakesAnAliasOnce()
+    public async Task ShortenReusesTheCodeOfTheSameUrlTakesAnAliasAndRefusesRequestsThatBreakItsRules()
     {
         var first = await Shorten(new { LongUrl = "https://School.Example/fees?id=1" });
         var again = await Shorten(new { LongUrl = "https://school.example/fees?id=1" });
@@ -51,9 +51,20 @@ public sealed class ExampleTests(ExampleFixture example)
 
         var alias = await Shorten(new { LongUrl = "https://school.example/fees?id=1", CustomAlias = "fees-2026" });
         Assert.Equal("fees-2026", (string)alias["shortCode"]!);
-        var taken = await _client.PostAsJsonAsync("/shorten", new { LongUrl = "https://school.example/other", CustomAlias = "fees-2026" });
-        Assert.Equal(HttpStatusCode.InternalServerError, taken.StatusCode);
         Assert.Equal("https://school.example/fees?id=1", (string)(await _client.GetFromJsonAsync<JsonNode>("/resolve/fees-2026"))!["longUrl"]!);
+
+        // A request that breaks ShortenUrlRequest's rules is refused before the service sees it.
+        foreach (var (request, field) in new (object, string)[]
+        {
+            (new { LongUrl = "https://school.example/a", CustomAlias = "a!" }, "CustomAlias"),
+            (new { LongUrl = "https://school.example/a", MaxClicks = 0 }, "MaxClicks"),
+            (new { LongUrl = "school/fees" }, "LongUrl"),
+        })
+        {
+            var response = await _client.PostAsJsonAsync("/shorten", request);
+            Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+            Assert.NotNull((await response.Content.ReadFromJsonAsync<JsonNode>())!["errors"]![field]);
+        }
     }
 
     [Fact]
@@ -83,14 +94,15 @@ public sealed class ExampleTests(ExampleFixture example)
     }
 
     [Fact]
-    public async Task AnInvalidUrlIsAnsweredByTheExceptionLog()
+    public async Task ATakenAliasIsAnsweredByTheExceptionLog()
     {
-        var response = await _client.PostAsJsonAsync("/shorten", new { LongUrl = "not a url" });
+        await Shorten(new { LongUrl = "https://school.example/fees?id=2", CustomAlias = "fees-2027" });
+        var response = await _client.PostAsJsonAsync("/shorten", new { LongUrl = "https://school.example/other", CustomAlias = "fees-2027" });
 
         Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
         Assert.Equal("Internal Server Error", (string)(await response.Content.ReadFromJsonAsync<JsonNode>())!["error"]!);
         var log = await File.ReadAllTextAsync(Path.Combine("Exception", $"exception_{DateTime.UtcNow:yyyyMMdd}.json"));
-        Assert.Contains("LongUrl must be an absolute URL.", log);
+        Assert.Contains("The custom alias \\u0027fees-2027\\u0027 is already in use.", log);
     }
 
     [Fact]
