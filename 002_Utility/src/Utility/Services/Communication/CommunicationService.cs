@@ -1,5 +1,6 @@
 using Dapper;
 using Hangfire;
+using Hangfire.States;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.SqlClient;
 using System.Text.RegularExpressions;
@@ -118,13 +119,12 @@ namespace Utility.Services.Communication
 
                     // The job model is serialized into the Hangfire job when it is created.
                     // Changing `job` after this point does not affect the queued work.
-                    var jobId = isScheduled
-                        ? _jobs.Schedule<TriggerUserSendJob>(j => j.ExecuteAsync(job), request.ScheduledAt)
-                        : _jobs.Enqueue<TriggerUserSendJob>(j => j.ExecuteAsync(job));
+                    var jobId = _jobs.Schedule<TriggerUserSendJob>(j => j.ExecuteAsync(job), request.ScheduledAt);
 
                     // The log row is written only after Hangfire returns a job id. If this insert
                     // fails, the jobs already queued remain in place without a log row.
                     await _triggerRepo.InsertUserLogAsync(userId, communicationId, jobId);
+                    if (!isScheduled) _jobs.ChangeState(jobId, new EnqueuedState(), ScheduledState.StateName);
                     jobIds.Add(jobId);
                 }
             }
