@@ -10,6 +10,7 @@ namespace BackEnd.Tests;
 /// </summary>
 public sealed class ApiFixture : IDisposable
 {
+    public const string LogKey = "tests-log-viewer-key";
     public StandIn Db { get; } = new();
     private readonly WebApplicationFactory<Program> _factory;
     public JWTService Jwt { get; }
@@ -17,7 +18,7 @@ public sealed class ApiFixture : IDisposable
     public ApiFixture()
     {
         _factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b =>
-            b.UseSetting("ConnectionStrings:DefaultConnection", Db.ConnectionString));
+            b.UseSetting("ConnectionStrings:DefaultConnection", Db.ConnectionString).UseSetting("LogViewer:ApiKey", LogKey));
         Jwt = new JWTService(_factory.Services.GetService(typeof(IConfiguration)) as IConfiguration ?? throw new InvalidOperationException());
     }
 

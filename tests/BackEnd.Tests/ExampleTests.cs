@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
+using Communications.Channels;
 using Microsoft.Extensions.DependencyInjection;
 using Utility;
 using Utility.Services.TinyUrl;
@@ -97,12 +98,14 @@ public sealed class ExampleTests(ExampleFixture example)
     public async Task ATakenAliasIsAnsweredByTheExceptionLog()
     {
         await Shorten(new { LongUrl = "https://school.example/fees?id=2", CustomAlias = "fees-2027" });
-        var response = await _client.PostAsJsonAsync("/shorten", new { LongUrl = "https://school.example/other", CustomAlias = "fees-2027" });
+        var token = (string)(await (await _client.PostAsJsonAsync("/token", new { UserID = 8, UserTypeID = 1, InstituteID = 3 })).Content.ReadFromJsonAsync<JsonNode>())!["token"]!;
+        var response = await _client.PostAsJsonAsync("/shorten?access_token=" + token, new { LongUrl = "https://school.example/other", CustomAlias = "fees-2027" });
 
         Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
         Assert.Equal("Internal Server Error", (string)(await response.Content.ReadFromJsonAsync<JsonNode>())!["error"]!);
         var log = await File.ReadAllTextAsync(Path.Combine("Exception", $"exception_{DateTime.UtcNow:yyyyMMdd}.json"));
         Assert.Contains("The custom alias \\u0027fees-2027\\u0027 is already in use.", log);
+        Assert.DoesNotContain(token, log);
     }
 
     [Fact]
@@ -115,6 +118,16 @@ public sealed class ExampleTests(ExampleFixture example)
         Assert.Equal("a@x.example", (string)sent["recipients"]!["to"]![0]!["address"]!);
         Assert.Equal("b@x.example", (string)sent["recipients"]!["cc"]![0]!["address"]!);
         Assert.Equal("<p>Hello</p>", (string)sent["content"]!["html"]!);
+    }
+
+    [Fact]
+    public async Task BulkEmailHidesTheRecipientsFromEachOther()
+    {
+        await example.Services.GetRequiredService<EmailChannel>().SendBulkAsync(["c@x.example", "d@x.example"], "Bulk 6", "Hello");
+
+        var sent = example.Records("email").Single(m => (string)m["content"]!["subject"]! == "Bulk 6");
+        Assert.Equal(["noreply@school.example"], sent["recipients"]!["to"]!.AsArray().Select(a => (string)a!["address"]!));
+        Assert.Equal(["c@x.example", "d@x.example"], sent["recipients"]!["bcc"]!.AsArray().Select(a => (string)a!["address"]!));
     }
 
     [Fact]

@@ -2,6 +2,8 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Configuration;
 using Utility.Middlewares;
 
 namespace BackEnd.Tests;
@@ -17,8 +19,9 @@ public sealed class LogViewerTests(ApiFixture api)
         var client = await api.Client(userId: 902, instituteId: 902);
         var ok = await client.GetAsync("/Module/getDefaultRoles");
         var bad = await client.PostAsJsonAsync("/RoleManagement/RoleManagement/DeleteEmployeeFromRole", new { RoleID = 9020, EmployeeID = 9020 });
-        var refused = await api.CreateClient().GetAsync("/Module/getDefaultRoles");
+        var refused = await api.CreateClient().PostAsJsonAsync("/Mobile/getUserModules?access_token=not-a-jwt", new { UserName = "asha", Password = "Wrong-Pass-902" });
         var viewer = api.CreateClient();
+        viewer.DefaultRequestHeaders.Add("X-Log-Key", ApiFixture.LogKey);
 
         async Task<JsonArray> Entries(string query) =>
             (await viewer.GetFromJsonAsync<JsonNode>("/logs/api/entries?" + query))!["entries"]!.AsArray();
@@ -27,7 +30,8 @@ public sealed class LogViewerTests(ApiFixture api)
         Assert.Equal(("INFO", 200, "902"), ((string)okEntry["level"]!, (int)okEntry["statusCode"]!, (string?)okEntry["userId"]));
         var badEntry = Assert.Single(await Entries("level=warn&system=UserRoleManagement&search=" + Uri.EscapeDataString(Trace(bad))))!;
         Assert.Contains("9020", (string)badEntry["body"]!);
-        Assert.Single(await Entries("level=WARN&search=" + Uri.EscapeDataString(Trace(refused))));
+        var refusedEntry = Assert.Single(await Entries("level=WARN&search=" + Uri.EscapeDataString(Trace(refused))))!;
+        Assert.Equal(("{\"userName\":\"asha\",\"password\":\"***\"}", "?access_token=***"), ((string)refusedEntry["body"]!, (string)refusedEntry["query"]!));
         Assert.Empty(await Entries("level=ERROR&search=" + Uri.EscapeDataString(Trace(ok))));
         Assert.Empty(await Entries("system=Other&search=" + Uri.EscapeDataString(Trace(ok))));
 
@@ -37,6 +41,15 @@ public sealed class LogViewerTests(ApiFixture api)
         Assert.Contains("UserRoleManagement", (await viewer.GetFromJsonAsync<string[]>("/logs/api/systems"))!);
         Assert.Contains(DateTime.UtcNow.ToString("yyyy-MM-dd"), (await viewer.GetFromJsonAsync<string[]>("/logs/api/dates"))!);
         Assert.Equal(HttpStatusCode.NotFound, (await viewer.GetAsync("/logs/api/nothing")).StatusCode);
+    }
+
+    [Fact]
+    public async Task WithoutAKeySettingTheViewerApiRefusesEveryone()
+    {
+        var context = new DefaultHttpContext();
+        context.Request.Path = "/logs/api/entries";
+        await new LogViewerMiddleware(_ => Task.CompletedTask, new ConfigurationBuilder().Build()).Invoke(context);
+        Assert.Equal(StatusCodes.Status401Unauthorized, context.Response.StatusCode);
     }
 
     [Fact]

@@ -104,16 +104,17 @@ public class EmailChannel
         // ACS caps To+Cc+Bcc combined at 50, so we must chunk.
         int batchNumber = 0;
 
-        // A list of 120 recipients becomes batches of 50, 50 and 20; all members of a batch share
-        // one message, so every member can see the others in To.
-        foreach (var chunk in recipients.Chunk(AcsRecipientLimit))
+        // The sender takes one place in To, so a list of 120 recipients becomes batches of 49, 49
+        // and 22; all members of a batch share one message, in Bcc, so none sees the others.
+        foreach (var chunk in recipients.Chunk(AcsRecipientLimit - 1))
         {
             batchNumber++;
             // A failing batch is only logged, and the method gives the caller no way to tell which
             // batches failed.
             try
             {
-                var msg = BuildMessage(chunk, subject, body);
+                var msg = BuildMessage([_sender], subject, body);
+                foreach (var address in chunk) msg.Recipients.BCC.Add(new EmailAddress(address));
 
                 // Each batch waits until ACS reports a terminal state.
                 var operation = await _client.SendAsync(WaitUntil.Completed, msg, ct);

@@ -8,6 +8,8 @@ public class ExceptionMiddleware
 {
     private readonly RequestDelegate _next;
     private readonly string _logFolder;
+    // Appends to the day's file are taken one at a time, so two failing requests never open it together.
+    private static readonly SemaphoreSlim _fileLock = new(1, 1);
 
     public ExceptionMiddleware(RequestDelegate next)
     {
@@ -58,8 +60,9 @@ public class ExceptionMiddleware
             {
                 Time = DateTime.UtcNow,
                 Path = context.Request.Path,
-                QueryString = context.Request.QueryString.ToString(),
-                Body = body,
+                // Credential fields and an ?access_token are masked as in the trace log.
+                QueryString = LoggingMiddleware.Redact(context.Request.QueryString.ToString()),
+                Body = LoggingMiddleware.Redact(body),
                 IP = context.Connection.RemoteIpAddress?.ToString(),
                 Status = ex.Message,
                 Trace = ex.StackTrace,
@@ -72,14 +75,22 @@ public class ExceptionMiddleware
                 $"exception_{DateTime.UtcNow:yyyyMMdd}.json"
             );
 
-            await File.AppendAllTextAsync(
-                logFile,
-                JsonSerializer.Serialize(log,
-                new JsonSerializerOptions
-                {
-                    WriteIndented = true
-                }) + Environment.NewLine
-            );
+            await _fileLock.WaitAsync();
+            try
+            {
+                await File.AppendAllTextAsync(
+                    logFile,
+                    JsonSerializer.Serialize(log,
+                    new JsonSerializerOptions
+                    {
+                        WriteIndented = true
+                    }) + Environment.NewLine
+                );
+            }
+            finally
+            {
+                _fileLock.Release();
+            }
 
             // Once headers are sent, the status and content type can no longer change, so the
             // error response is written only before that point.

@@ -15,8 +15,9 @@ namespace Utility.Middlewares;
 ///   GET /logs/api/systems     → distinct SystemName values
 ///   GET /logs/api/dates       → list of available log file dates
 ///
-/// Optional API-key auth: set <c>LogViewer:ApiKey</c> in appsettings.json to require
-/// the key via the "X-Log-Key" header or the "key" query string parameter.
+/// API-key auth: set <c>LogViewer:ApiKey</c> in appsettings.json; the key is required
+/// via the "X-Log-Key" header or the "key" query string parameter, and without the setting
+/// the JSON API refuses every request.
 /// </summary>
 public class LogViewerMiddleware
 {
@@ -100,7 +101,7 @@ public class LogViewerMiddleware
     private bool IsAuthorized(HttpContext context)
     {
         if (string.IsNullOrEmpty(_apiKey))
-            return true;
+            return false;
 
         var key = context.Request.Headers["X-Log-Key"].FirstOrDefault()
                ?? context.Request.Query["key"].FirstOrDefault()

@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Http;
 using Serilog;
 using System.Diagnostics;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 namespace Utility.Middlewares
@@ -14,12 +15,23 @@ namespace Utility.Middlewares
     //  • Extracts JWT claims (UserId, InstituteId) from ClaimsPrincipal
     //  • Captures client IP (supports X-Forwarded-For from proxy/nginx)
     //  • Logs method, path, status code, elapsed ms, body (capped at 2 000 chars)
+    //  • Masks the values of credential fields (password, secret, token, API key)
+    //    in the body and query string before they are logged
     //  • Adds X-Trace-Id response header for cross-service correlation
     // ─────────────────────────────────────────────────────────────────────────
     public class LoggingMiddleware
     {
         private readonly RequestDelegate _next;
         private const int BodyMaxChars = 2000;
+
+        // A JSON string field, or a form / query parameter, whose name holds one of these words
+        private const string SecretNames = "password|passwd|pwd|secret|token|apikey|api_key";
+        private static readonly Regex _secretJsonField = new(
+            "(\"[^\"]*(?:" + SecretNames + ")[^\"]*\"\\s*:\\s*)\"(?:[^\"\\\\]|\\\\.)*\"",
+            RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static readonly Regex _secretParameter = new(
+            "((?:^|[?&])[\\w.\\-\\[\\]]*(?:" + SecretNames + ")[\\w.\\-\\[\\]]*=)[^&]*",
+            RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         // Matched PathString prefixes that should never be logged
         private static readonly string[] _skipPrefixes =
@@ -47,7 +59,7 @@ namespace Utility.Middlewares
             string traceId = context.TraceIdentifier;
             string ip      = GetClientIp(context);
             string method  = context.Request.Method;
-            string query   = context.Request.QueryString.ToString();
+            string query   = Redact(context.Request.QueryString.ToString());
 
             // JWT token (masked — only first 10 chars)
             string jwt               = MaskToken(context.Request.Headers["Authorization"].ToString());
@@ -128,6 +140,10 @@ namespace Utility.Middlewares
             return raw.Length > 10 ? raw[..10] + "..." : raw;
         }
 
+        /// <summary>Replaces the values of credential fields and parameters with "***".</summary>
+        internal static string Redact(string text) =>
+            _secretParameter.Replace(_secretJsonField.Replace(text, "$1\"***\""), "$1***");
+
         private static async Task<string> ReadBodyAsync(HttpRequest request)
         {
             if (request.ContentLength.GetValueOrDefault() == 0 || !request.Body.CanSeek) return string.Empty;
@@ -142,7 +158,7 @@ namespace Utility.Middlewares
                     bufferSize:           4096,
                     leaveOpen:            true);
 
-                string body = await reader.ReadToEndAsync();
+                string body = Redact(await reader.ReadToEndAsync());
                 request.Body.Position = 0; // rewind for downstream middleware
 
                 return body.Length > BodyMaxChars

@@ -211,7 +211,7 @@ public partial class TriggerUserSendJob
             return new UserContact
             {
                 Mobile         = ov.Mobile,
-                WhatsAppNumber = ov.WhatsAppNumber ?? ov.Mobile,
+                WhatsAppNumber = string.IsNullOrWhiteSpace(ov.WhatsAppNumber) ? ov.Mobile : ov.WhatsAppNumber,
                 Email          = ov.Email,
                 FcmTokens      = new List<string>(),
             };
