@@ -343,5 +343,11 @@ public sealed class RoleManagementTests(ApiFixture api)
         Assert.True(student.Success, student.Message);
         Assert.Equal(13, student.Data.RoleID);
         Assert.Equal([341], student.Data.Modules.Single(m => m.ModuleID == 34).SubModules.Select(s => s.SubModuleID));
+
+        // Each institute gets its own saved functionality flags, not every institute's.
+        await api.Db.Execute("INSERT INTO tblStudentRoleFunctionality (RoleFunctionality, SubModuleID, IsActive, FunctionalityId, InstituteId) VALUES ('Pay', 341, 0, 3105, 371)");
+        var own = await roles.GetStudentModules(new GetStudentModulesModal { InstituteID = 371 });
+        var pay = Assert.Single(own.Data.Modules.Single(m => m.ModuleID == 34).SubModules.Single().suModuleSettingFunctionality);
+        Assert.False(pay.IsActive);
     }
 }

@@ -41,7 +41,7 @@ namespace UserRoleManagement_API.Repository.Implementations
                 
                  RoleModules AS (
                     SELECT
-                        UserRole.ModuleID, UserRole.SubmoduleID,  sub.SubModuleName,  mod.ModuleName,  sub.Submodulemappingid
+                        UserRole.ModuleID, UserRole.SubmoduleID,  sub.SubModuleName,  mod.ModuleName,  sub.Submodulemappingid,  sub.SubModuleOrder
                     FROM   tblUserRoleSettingMapping AS UserRole
                     Right JOIN  tblSubModule sub ON sub.SubModuleID = UserRole.SubmoduleID AND sub.IsActive = 1
                     Right JOIN  tblModule mod ON mod.ModuleID = UserRole.ModuleID and mod.IsActive=1
@@ -139,14 +139,14 @@ namespace UserRoleManagement_API.Repository.Implementations
                     {
                         ModuleId = g.Key.ModuleId,
                         ModuleName = g.Key.ModuleName,
-                        SubModuleDetailss = g.Select(s => new SubModuleModel
+                        SubModuleDetailss = g.OrderBy(s => s.SubModuleOrder).Select(s => new SubModuleModel
                         {
                             SubModuleID = s.SubModuleID,
                             SubModuleName = s.SubModuleName,
                             Functionalities = functionalities
                                         .Where(fun => fun.SubModuleID == s.SubModuleID)
                                         .ToList()
-                        }).OrderBy(s => s.SubModuleID).ToList()
+                        }).ToList()
                     })
                     .ToList();
 
@@ -177,7 +177,7 @@ namespace UserRoleManagement_API.Repository.Implementations
                 }
                  
             }catch (Exception) { 
-                return new List<int>();
+                throw;
             }
         }
 
@@ -190,7 +190,7 @@ namespace UserRoleManagement_API.Repository.Implementations
             }
             catch (Exception)
             {
-                return 0;
+                throw;
             }
         }
 

@@ -115,15 +115,16 @@ namespace UserRoleManagement_API.Repository.Implementations
         }
 
         /// <summary>
-        /// Each employee is inserted separately without a transaction. A failure partway leaves the
-        /// earlier rows in place, and assigning an employee twice inserts a duplicate row unless
-        /// the database forbids it.
+        /// Each employee is inserted separately inside one transaction. A failure partway rolls the
+        /// earlier rows back, and assigning an employee twice inserts a duplicate row unless the
+        /// database forbids it.
         /// </summary>
         public async Task<ServiceResponse<string>> AssignRole(AssignRoleRequest request)
         {
             if (_connection.State == ConnectionState.Closed)
                 _connection.Open();
 
+            using var transaction = _connection.BeginTransaction();
             try
             {
                 var query = @"INSERT INTO [tblUserRoleMapping] (RoleID, EmployeeID, Institute_id)
@@ -131,13 +132,15 @@ namespace UserRoleManagement_API.Repository.Implementations
 
                 foreach (var emp in request.EmployeeIDs)
                 {
-                    await _connection.ExecuteAsync(query, new { RoleID = request.RoleID, EmployeeID = emp, InstituteID = request.InstituteID });
+                    await _connection.ExecuteAsync(query, new { RoleID = request.RoleID, EmployeeID = emp, InstituteID = request.InstituteID }, transaction);
                 }
 
+                transaction.Commit();
                 return new ServiceResponse<string>(true, "Role Assigned Successfully", "Success", 201);
             }
             catch (Exception ex)
             {
+                transaction.Rollback();
                 return new ServiceResponse<string>(false, ex.Message, null, 500);
             }
             finally
@@ -147,21 +150,22 @@ namespace UserRoleManagement_API.Repository.Implementations
             }
         }
         /// <summary>
-        /// No transaction is used here. If a mapping insert fails, the role row and any mappings
-        /// already written remain, and the caller still gets a 500.
+        /// The role and its mappings are written in one transaction. If a mapping insert fails, the
+        /// role row and any mappings already written are rolled back, and the caller gets a 500.
         /// </summary>
         public async Task<ServiceResponse<CreateNewRoleResponse>> CreateNewRole(CreateNewRoleRequest request)
         {
             if (_connection.State == ConnectionState.Closed)
                 _connection.Open();
 
+            using var transaction = _connection.BeginTransaction();
             try
             {
                 var insertRoleQuery = @"INSERT INTO [tblUserRole] (UserRoleName, InstituteID, IsActive) 
                              VALUES (@UserRoleName, @InstituteID, 1);
                              SELECT CAST(SCOPE_IDENTITY() as int)";
 
-                var roleID = await _connection.QuerySingleAsync<int>(insertRoleQuery, request);
+                var roleID = await _connection.QuerySingleAsync<int>(insertRoleQuery, request, transaction);
 
                 foreach (var module in request.Modules)
                 {
@@ -176,7 +180,7 @@ namespace UserRoleManagement_API.Repository.Implementations
                             ApplicationTypeID = request.ApplicationTypeID,
                             ModuleID = module.ModuleID,
                             SubModuleID = submodule.SubModuleID
-                        });
+                        }, transaction);
                     }
                 }
 
@@ -203,10 +207,12 @@ namespace UserRoleManagement_API.Repository.Implementations
 
                     createdRole.Modules.Add(moduleResponse);
                 }
+                transaction.Commit();
                 return new ServiceResponse<CreateNewRoleResponse>(true, "Role Created Successfully", createdRole, 201);
             }
             catch (Exception ex)
             {
+                transaction.Rollback();
                 return new ServiceResponse<CreateNewRoleResponse>(false, ex.Message, null, 500);
             }
             finally
@@ -737,6 +743,10 @@ WHERE ur.RoleID NOT IN (1, 2, 13)
             {
                 return new ServiceResponse<List<GetUserRolesResponse>>(false, ex.Message, null, 500);
             }
+            finally
+            {
+                if (_connection.State == ConnectionState.Open) _connection.Close();
+            }
         }
 
         /// <summary>
@@ -789,9 +799,9 @@ WHERE ur.RoleID NOT IN (1, 2, 13)
                 m.IsActive AS IsActive
             FROM tblUserRoleSettingMapping rms
             INNER JOIN tblModule m ON rms.ModuleID = m.ModuleID
-            WHERE rms.RoleID = @RoleID AND rms.ApplicationTypeID = @IsApp";
+            WHERE rms.RoleID = @RoleID AND rms.ApplicationTypeID = @IsApp AND rms.InstituteID = @InstituteID";
 
-                var modules = await _connection.QueryAsync<RoleModules>(moduleQuery, new { RoleID = selectedRole.RoleID, IsApp = selectedRole.ApplicationTypeID });
+                var modules = await _connection.QueryAsync<RoleModules>(moduleQuery, new { RoleID = selectedRole.RoleID, IsApp = selectedRole.ApplicationTypeID, InstituteID = request.InstituteID });
                 var modulesList = modules.ToList();
 
                 // 3. Fetch SubModules and Functionalities for selected Role
@@ -919,9 +929,12 @@ WHERE ur.RoleID NOT IN (1, 2, 13)
                 m.IsActive AS IsActive
             FROM tblUserRoleSettingMapping rms
             INNER JOIN tblModule m ON rms.ModuleID = m.ModuleID
-            WHERE rms.RoleID = @RoleID AND rms.ApplicationTypeID = @IsApp";
+            WHERE rms.RoleID = @RoleID AND rms.ApplicationTypeID = @IsApp
+              -- the institute's own mappings when it has any, else the defaults, as for the submodules
+              AND rms.InstituteID = CASE WHEN EXISTS (SELECT 1 FROM tblUserRoleSettingMapping
+                  WHERE RoleID = @RoleID AND ApplicationTypeID = @IsApp AND InstituteID = @InstituteID) THEN @InstituteID ELSE 0 END";
 
-                var modules = await _connection.QueryAsync<RoleModules>(moduleQuery, new { RoleID = selectedRole.RoleID, IsApp = selectedRole.ApplicationTypeID });
+                var modules = await _connection.QueryAsync<RoleModules>(moduleQuery, new { RoleID = selectedRole.RoleID, IsApp = selectedRole.ApplicationTypeID, InstituteID = request.InstituteID });
                 var modulesList = modules.ToList();
 
                 string submoduleCheck = @"
@@ -1178,6 +1191,7 @@ WHERE sm.IsActive = 1
   AND sm.ModuleID IN @ModuleIDs
   AND rms.ApplicationTypeID = @IsApp
   AND rms.RoleID = @RoleID
+  AND (rms.InstituteID = 0 OR rms.InstituteID = @MappingInstituteID)
   AND (
         ps.SubModuleID IS NOT NULL        
         --OR sm.Submodulemappingid = 0     
@@ -1190,7 +1204,8 @@ ORDER BY sm.SubModuleOrder;";
                         ModuleIDs = modulesList.Select(m => m.ModuleID).ToArray(),
                         RoleID = userRole.RoleID,
                         IsApp = request.IsApp,
-                        InstituteID = request.InstituteID
+                        InstituteID = request.InstituteID,
+                        MappingInstituteID = userRole.RoleID < 14 ? 0 : request.InstituteID
                     });
                     var subModulesList = subModules.ToList();
 
@@ -1235,11 +1250,12 @@ ORDER BY sm.SubModuleOrder;";
                 // Make sure submodules from all roles are under their modulesDict
                 foreach (var module in distinctModulesDict.Values)
                 {
-                    // A submodule goes under a module when its ModuleID matches or when its
-                    // SubmoduleMappingID equals the module's ID. Grouping by SubModuleID keeps the
-                    // first copy, so a submodule returned by two roles is listed once.
+                    // A submodule goes under the module whose ModuleID it carries; its
+                    // SubmoduleMappingID names a parent submodule, not a module. Grouping by
+                    // SubModuleID keeps the first copy, so a submodule returned by two roles is
+                    // listed once.
                     var submodulesForThisModule = allSubModules
-                    .Where(sm => sm.ModuleID == module.ModuleID || sm.SubmoduleMappingID == module.ModuleID)
+                    .Where(sm => sm.ModuleID == module.ModuleID)
                     .GroupBy(sm => sm.SubModuleID)
                     .Select(g =>
                     {
@@ -1286,8 +1302,9 @@ ORDER BY sm.SubModuleOrder;";
 
         /// <summary>
         /// The role is looked up by name across all institutes. The module tree is read from the
-        /// student tables, which have no institute column here. If several matching rows exist, TOP
-        /// 1 picks one without an ORDER BY.
+        /// student tables, which have no institute column here; the functionalities are the ones
+        /// the request's institute saved. If several matching rows exist, TOP 1 picks one without
+        /// an ORDER BY.
         /// </summary>
         public async Task<ServiceResponse<GetRolebyID>> GetStudentModules(GetStudentModulesModal request)
         {
@@ -1323,11 +1340,11 @@ ORDER BY sm.SubModuleOrder;";
                 // 4. Fetch Role Functionalities for SubModules
                 var functionalitiesQuery = @"SELECT rf.RoleFunctionalityID, rf.RoleFunctionality, rf.SubModuleID, rf.IsActive
                                         FROM tblStudentRoleFunctionality rf
-                                        WHERE rf.SubModuleID IN @SubModuleIDs";
+                                        WHERE rf.SubModuleID IN @SubModuleIDs AND rf.InstituteId = @InstituteID";
 
                 // The query selects a SubModuleID column while the match below uses SubModuleId.
                 // This relies on Dapper's case-insensitive column-to-property mapping.
-                var functionalities = await _connection.QueryAsync<RoleFunctionalityModules>(functionalitiesQuery, new { SubModuleIDs = subModules.Select(sm => sm.SubModuleID).ToArray() });
+                var functionalities = await _connection.QueryAsync<RoleFunctionalityModules>(functionalitiesQuery, new { SubModuleIDs = subModules.Select(sm => sm.SubModuleID).ToArray(), InstituteID = request.InstituteID });
 
                 // 5. Map data together
                 foreach (var module in modules)
@@ -1354,8 +1371,7 @@ ORDER BY sm.SubModuleOrder;";
             }
         }
         /// <summary>
-        /// Returns false both when no row matched and when the delete threw, so callers cannot tell
-        /// the two apart.
+        /// Returns false when no row matched; a failed delete is thrown to the caller.
         /// </summary>
         public async Task<bool> DeleteEmployeeFromRoleAsync(DeleteEmployeeFromRoleRequest request)
         {
@@ -1373,7 +1389,7 @@ ORDER BY sm.SubModuleOrder;";
             }
             catch (Exception)
             {
-                return false;
+                throw;
             }
             finally
             {
