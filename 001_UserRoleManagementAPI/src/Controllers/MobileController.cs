@@ -14,11 +14,11 @@ namespace UserRoleManagement_API.Controllers
     [Authorize]
     public class MobileController : ControllerBase
     {
-        private readonly IMobileService _roleService;
+        private readonly IMobileService _mobileService;
 
-        public MobileController(IMobileService roleService)
+        public MobileController(IMobileService mobileService)
         {
-            _roleService = roleService;
+            _mobileService = mobileService;
         }
 
         /// <summary>
@@ -27,7 +27,7 @@ namespace UserRoleManagement_API.Controllers
         [HttpPost("getUserModules")]
         public async Task<IActionResult> GetUserModules([FromBody] UserMobileRequest request)
         {
-            var response = await _roleService.GetUserModules(request);
+            var response = await _mobileService.GetUserModules(request);
             if (response.Success)
             {
                 return Ok(response);

@@ -62,7 +62,7 @@ namespace UserRoleManagement_API.Repository.Implementations
                     );
        ";
 
-            string functionlitiesQuery = @"
+            string functionalitiesQuery = @"
             
                 DECLARE 
                     @UserType INT = @UserTypeID,           -- 1 = employee, otherwise student
@@ -118,7 +118,7 @@ namespace UserRoleManagement_API.Repository.Implementations
 
 
 
-                int PackageID  = await getPackgeIDBYInstituteID(request.InstituteID);
+                int PackageID  = await getPackageIDByInstituteID(request.InstituteID);
 
                 List<int> userRoles = await getUserRolesByUserID(request.UserID, request.UserTypeID, request.InstituteID);
 
@@ -130,7 +130,7 @@ namespace UserRoleManagement_API.Repository.Implementations
                 var submoduleIDs = resultData.Select(x => x.SubModuleID).ToList();
 
 
-                var functionalities = await _connection.QueryAsync<FunctionalitiesModel>(functionlitiesQuery,
+                var functionalities = await _connection.QueryAsync<FunctionalitiesModel>(functionalitiesQuery,
                         new { RoleID = userRoles, InstituteID = request.InstituteID, UserTypeID = request.UserTypeID, ApplicationTypeID = request.IsAppID, SubModules = submoduleIDs }
                 );
 
@@ -150,7 +150,7 @@ namespace UserRoleManagement_API.Repository.Implementations
                     })
                     .ToList();
 
-                return new ServiceResponse<List<ModuleModel>>(true, "Modules fetched successfully.", groupedModules.ToList());
+                return new ServiceResponse<List<ModuleModel>>(true, "Modules fetched successfully.", groupedModules);
             }
             catch (Exception ex)
             {
@@ -158,11 +158,11 @@ namespace UserRoleManagement_API.Repository.Implementations
             }
         }
 
-        public async Task<List<int>> getUserRolesByUserID(int UserID,int UserType,int IntituteID)
+        public async Task<List<int>> getUserRolesByUserID(int UserID,int UserType,int InstituteID)
         {
             try
             {
-                if((UserType == 2))
+                if (UserType == 2)
                 {
                     return new List<int> { 13 };
                 }
@@ -172,8 +172,8 @@ namespace UserRoleManagement_API.Repository.Implementations
                 }
                 else
                 {
-                    var RoleData = await _connection.QueryAsync<int>("SELECT RoleID FROM tblUserRoleMapping WHERE EmployeeID = @UserID AND Institute_id = @InstituteID",new { UserID = UserID, InstituteID = IntituteID});
-                    return RoleData.ToList();
+                    var roleIds = await _connection.QueryAsync<int>("SELECT RoleID FROM tblUserRoleMapping WHERE EmployeeID = @UserID AND Institute_id = @InstituteID",new { UserID = UserID, InstituteID = InstituteID});
+                    return roleIds.ToList();
                 }
                  
             }catch (Exception) { 
@@ -181,12 +181,11 @@ namespace UserRoleManagement_API.Repository.Implementations
             }
         }
 
-        public async Task<int> getPackgeIDBYInstituteID(int InstituteID)
+        public async Task<int> getPackageIDByInstituteID(int InstituteID)
         {
             try
             {
-               var RoleData = await _connection.QueryFirstOrDefaultAsync<int>("SELECT PackageID FROM tblInstitutePackage WHERE Institute_id = @InstituteID AND IsActive = 1", new { InstituteID = InstituteID});
-                return RoleData;
+                return await _connection.QueryFirstOrDefaultAsync<int>("SELECT PackageID FROM tblInstitutePackage WHERE Institute_id = @InstituteID AND IsActive = 1", new { InstituteID = InstituteID});
             }
             catch (Exception)
             {

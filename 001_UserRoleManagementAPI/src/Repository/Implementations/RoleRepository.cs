@@ -441,7 +441,7 @@ namespace UserRoleManagement_API.Repository.Implementations
             // Because of NOT IN, a module sent with an empty submodule list fails to bind or
             // removes nothing, so an empty list cannot be used to clear a module. Only modules
             // named in the request are touched; mappings of other modules stay as they are.
-            string disableUnchedData = @"DELETE tblUserRoleSettingMapping where RoleID=13 
+            string deleteUncheckedData = @"DELETE tblUserRoleSettingMapping where RoleID=13 
             and InstituteID = @InstituteID and SubmoduleID not in @Submodules and ModuleID = @ModuleID
             ";
             using var transaction = _connection.BeginTransaction();
@@ -449,7 +449,7 @@ namespace UserRoleManagement_API.Repository.Implementations
             {
                 foreach (var module in request.Modules)
                 {
-                    await _connection.ExecuteAsync(disableUnchedData, new { InstituteID = request.InstituteID, Submodules = module.Submodules.Select(e => e.SubModuleID).ToList(), ModuleID = module.ModuleID }, transaction);
+                    await _connection.ExecuteAsync(deleteUncheckedData, new { InstituteID = request.InstituteID, Submodules = module.Submodules.Select(e => e.SubModuleID).ToList(), ModuleID = module.ModuleID }, transaction);
                     foreach (var submodule in module.Submodules)
                     {
                         var insertModuleSubQuery = @"
@@ -732,12 +732,12 @@ WHERE ur.RoleID NOT IN (1, 2, 13)
 
                 // PageNumber is 1-based. For example, page 2 with size 10 skips 10 roles and takes
                 // the next 10. PageNumber 0 gives a negative skip, which Skip treats as 0.
-                var groupByModelData = result
+                var pagedRoles = result
                                    .Skip((request.PageNumber - 1) * request.PageSize)
                                    .Take(request.PageSize)
                                    .ToList();
 
-                return new ServiceResponse<List<GetUserRolesResponse>>(true, "User Roles Retrieved Successfully", groupByModelData, 200, result.Count);
+                return new ServiceResponse<List<GetUserRolesResponse>>(true, "User Roles Retrieved Successfully", pagedRoles, 200, result.Count);
             }
             catch (Exception ex)
             {
@@ -836,8 +836,8 @@ WHERE ur.RoleID NOT IN (1, 2, 13)
                 FROM tblRoleFunctionality rf
                 WHERE rf.RoleID = @RoleID AND rf.SubModuleID IN @SubModuleIDs and rf.InstituteID=@InstituteID";
 
-                    var functionalitiesQuery = await _connection.QueryAsync<RoleFunctionalityModules>(functionalityQuery, new { RoleID = selectedRole.RoleID, SubModuleIDs = subModuleIDs, InstituteID = request.InstituteID });
-                    functionalities = functionalitiesQuery.ToList();
+                    var functionalitiesResult = await _connection.QueryAsync<RoleFunctionalityModules>(functionalityQuery, new { RoleID = selectedRole.RoleID, SubModuleIDs = subModuleIDs, InstituteID = request.InstituteID });
+                    functionalities = functionalitiesResult.ToList();
                 }
 
                 // 4. Map Functionalities to SubModules and SubModules to Modules
@@ -1047,8 +1047,8 @@ ORDER BY sm.SubModuleOrder;";
             WHERE   rf.InstituteId=@InstituteId 
               AND rf.SubModuleID IN @SubModuleIDs";
 
-                    var functionalitiesQuery = await _connection.QueryAsync<RoleFunctionalityModules>(functionalityQuery, new { RoleID = selectedRole.RoleID, SubModuleIDs = subModuleIDs, InstituteID = request.InstituteID });
-                    functionalities = functionalitiesQuery.ToList();
+                    var functionalitiesResult = await _connection.QueryAsync<RoleFunctionalityModules>(functionalityQuery, new { RoleID = selectedRole.RoleID, SubModuleIDs = subModuleIDs, InstituteID = request.InstituteID });
+                    functionalities = functionalitiesResult.ToList();
                 }
 
                 // 4. Map Functionalities to SubModules and SubModules to Modules
@@ -1131,12 +1131,12 @@ ORDER BY sm.SubModuleOrder;";
                     return new ServiceResponse<GetMobileModules>(false, "No roles found for the user", null, 400);
                 }
 
-                // Dictionary to store distinct modulesDict
+                // Dictionary to store distinct modules
                 var distinctModulesDict = new Dictionary<int, RoleModules>();
                 var allSubModules = new List<SubModulesRoles>();
                 var allFunctionalities = new List<RoleFunctionalityModules>();
 
-                // Loop through each role and fetch modulesDict, submodules, functionalities
+                // Loop through each role and fetch modules, submodules, functionalities
                 foreach (var userRole in roleList)
                 {
                     // 2. Fetch Modules for each role
@@ -1164,7 +1164,7 @@ ORDER BY m.ModuleOrder;";
                     });
                     var modulesList = modules.ToList();
 
-                    // 3. Fetch SubModules for this role's modulesDict
+                    // 3. Fetch SubModules for this role's modules
                     var subModuleQuery = @"
                 WITH PackageSubModules AS (
     SELECT DISTINCT P.SubModuleID
@@ -1230,7 +1230,7 @@ ORDER BY sm.SubModuleOrder;";
                     });
                     var functionalities = functionalitiesResult.ToList();
                     allFunctionalities.AddRange(functionalities);
-                    // 5. Aggregate modulesDict per role
+                    // 5. Aggregate modules per role
                     foreach (var module in modulesList)
                     {
                         if (!distinctModulesDict.ContainsKey(module.ModuleID))
@@ -1247,7 +1247,7 @@ ORDER BY sm.SubModuleOrder;";
 
                 }
 
-                // Make sure submodules from all roles are under their modulesDict
+                // Make sure submodules from all roles are under their modules
                 foreach (var module in distinctModulesDict.Values)
                 {
                     // A submodule goes under the module whose ModuleID it carries; its
@@ -1312,11 +1312,11 @@ ORDER BY sm.SubModuleOrder;";
             try
             {
                 // 1. Fetch Role Details
-                var rolequery = @"SELECT top 1 RD.RoleID, UserRoleName, RD.InstituteID,MP.ApplicationTypeID
+                var roleQuery = @"SELECT top 1 RD.RoleID, UserRoleName, RD.InstituteID,MP.ApplicationTypeID
                                  FROM tblUserRole RD join tblUserRoleSettingMapping MP on RD.RoleID=MP.RoleID
 								   WHERE RD.UserRoleName  = @UserRoleName";
 
-                var userRole = await _connection.QuerySingleOrDefaultAsync<GetRolebyID>(rolequery, new { UserRoleName = request.UserRoleName });
+                var userRole = await _connection.QuerySingleOrDefaultAsync<GetRolebyID>(roleQuery, new { UserRoleName = request.UserRoleName });
 
                 if (userRole == null)
                 {
@@ -1665,7 +1665,7 @@ ORDER BY sm.SubModuleOrder;";
         /// Collects modules per role and removes duplicates by ModuleID, keeping the first. Unlike
         /// GetModulesbasedonRoles, it applies no package filter.
         /// </summary>
-        public async Task<ServiceResponse<List<RoleModulesList>>> GetModulesbasedonRoless (ModalModulesdynanic request)
+        public async Task<ServiceResponse<List<RoleModulesList>>> GetModulesbasedonRolesWithoutPackage(ModalModulesdynanic request)
         {
             if (_connection.State == ConnectionState.Closed)
                 _connection.Open();
@@ -1884,10 +1884,9 @@ ORDER BY sm.SubModuleOrder;";
                 string folderName = "http://files.example/Employees";
                 string fullPath = folderName + "/" + filename.Replace("\\", "/");
 
-                // Path.Combine with one argument returns it unchanged, so the existence check uses
-                // the raw filename relative to the process working directory.
-                string imagePath = Path.Combine(filename);
-                if (!File.Exists(imagePath))
+                // The existence check uses the raw filename relative to the process working
+                // directory.
+                if (!File.Exists(filename))
                 {
                     return String.Empty;
                 }

@@ -8,18 +8,16 @@ namespace UserRoleManagement_API.Services.Implementations
 {
     public class MobileService : IMobileService
     {
-        private readonly IMobileRepository _roleRepository;
+        private readonly IMobileRepository _mobileRepository;
 
-        public MobileService(IMobileRepository roleRepository) 
+        public MobileService(IMobileRepository mobileRepository) 
         {
-            _roleRepository = roleRepository;
+            _mobileRepository = mobileRepository;
         }
 
         public async Task<ServiceResponse<List<ModuleModel>>> GetUserModules(UserMobileRequest request)
         {
-            var result = await _roleRepository.GetUserModules(request);
-           
-            return  result;
+            return await _mobileRepository.GetUserModules(request);
         }
 
        
