@@ -203,7 +203,7 @@ public class JWTService
         ClaimsPrincipal? user = context.User;
         if (user == null || !user.Identity.IsAuthenticated)
             return null;
-        var userData = new JWTClaimsData
+        return new JWTClaimsData
         {
             UserID = GetIntClaim(user, "UserID"),
             UserTypeID = GetIntClaim(user, "UserTypeID"),
@@ -213,8 +213,6 @@ public class JWTService
             SectionDesigID = GetIntClaim(user, "SectionDesigID"),
             AcadamicYearCode = user.FindFirst("AcadamicYearCode")?.Value ?? string.Empty
         };
-
-        return userData;
     }
 
     private int GetIntClaim(ClaimsPrincipal user, string type)

@@ -126,7 +126,7 @@ public class PushChannel
 
         // UnderlyingCredential is the ITokenAccess that actually mints the token.
         // This avoids reflection entirely.
-        var token = await ((ITokenAccess)credential.UnderlyingCredential)
+        var token = await credential.UnderlyingCredential
             .GetAccessTokenForRequestAsync();
 
         _logger.LogInformation("[PUSH] OAuth token acquired successfully.");

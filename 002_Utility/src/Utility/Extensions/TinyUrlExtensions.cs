@@ -11,7 +11,7 @@ namespace Utility.Extensions
         public static IServiceCollection AddTinyUrlServices(this IServiceCollection services, IConfiguration configuration)
         {
             services.AddOptions<TinyUrlOptions>()
-                .Bind(configuration.GetSection("BaseUrls"));
+                .Bind(configuration.GetSection(TinyUrlOptions.SectionName));
 
             services.AddSingleton<ITinyUrlConnectionFactory, TinyUrlConnectionFactory>();
             services.AddScoped<IUrlRepository, UrlRepository>();

@@ -1,3 +1,4 @@
+using Communications.Options;
 using Dapper;
 using Hangfire;
 using Hangfire.States;
@@ -60,9 +61,9 @@ namespace Utility.Services.Communication
             }
 
             CommSMSVendorRow? smsVendor = null;
-            // Channel 2 rows need the institute's SMS vendor. Loading it once here means every
+            // SMS rows need the institute's SMS vendor. Loading it once here means every
             // per-user job carries the same vendor row.
-            if (templates.Any(t => t.ChannelID == 2))
+            if (templates.Any(t => t.ChannelID == (int)CommChannel.Sms))
             {
                 try
                 {
@@ -74,9 +75,9 @@ namespace Utility.Services.Communication
                 }
             }
             CommWhatsAppVendorRow? whatsAppVendor = null;
-            // Channel 4 rows need the WhatsApp vendor. When no template uses that channel, the
+            // WhatsApp rows need the WhatsApp vendor. When no template uses that channel, the
             // value stays null even though the job model marks it as required.
-            if (templates.Any(t => t.ChannelID == 4))
+            if (templates.Any(t => t.ChannelID == (int)CommChannel.WhatsApp))
             {
                 try
                 {
@@ -325,8 +326,7 @@ namespace Utility.Services.Communication
             // Sorting on the equality test puts this institute's own active vendor ahead of the
             // shared InstituteID = 0 row. First() throws when neither exists, and the caller
             // reports that as the vendor not being configured.
-            var vendor = rows.OrderByDescending(x => x.InstituteID == InstituteID).First();
-            return vendor;
+            return rows.OrderByDescending(x => x.InstituteID == InstituteID).First();
         }
         public async Task<CommWhatsAppVendorRow> GetInstituteWhatsAppVendor(int InstituteID)
         {
@@ -341,8 +341,7 @@ namespace Utility.Services.Communication
 
             // This uses the same rule as the SMS vendor: the institute's own row wins over the
             // InstituteID = 0 row, and an empty result throws.
-            var vendor = rows.OrderByDescending(x => x.InstituteID == InstituteID).First();
-            return vendor;
+            return rows.OrderByDescending(x => x.InstituteID == InstituteID).First();
         }
 
         // ── Insert one tblCommunications row ─────────────────────────────────
@@ -393,7 +392,7 @@ namespace Utility.Services.Communication
             int userId,
             int commId,
             string? deviceToken,
-            Communications.Options.CommStatus status,
+            CommStatus status,
             DateTime? sentAt,
             string? errorMessage,
             string? messageSubject,

@@ -26,10 +26,8 @@ public sealed class UrlRepository : IUrlRepository
 
     public async Task<UrlEntry?> GetByShortCodeAsync(string shortCode, CancellationToken ct = default)
     {
-        const string sql = @"
-            SELECT  
-            Id, ShortCode, LongUrl, AndroidLongUrl, IosLongUrl, LongUrlHash, CreatedByUserId,
-            CreatedAtUtc, ExpiresAtUtc, IsActive, ClickCount, MaxClicks, LastAccessedUtc
+        const string sql = $@"
+            SELECT  {UrlColumns}
             FROM    tbltinyUrls
             WHERE   ShortCode = @ShortCode;";
 
@@ -42,10 +40,8 @@ public sealed class UrlRepository : IUrlRepository
     {
         // The filters are the same as those in TryConsumeClickAsync, so an entry found here can
         // still be consumed unless another click comes first.
-        const string sql = @"
-            SELECT  
-            Id, ShortCode, LongUrl, AndroidLongUrl, IosLongUrl, LongUrlHash, CreatedByUserId,
-            CreatedAtUtc, ExpiresAtUtc, IsActive, ClickCount, MaxClicks, LastAccessedUtc
+        const string sql = $@"
+            SELECT  {UrlColumns}
             FROM    tbltinyUrls
             WHERE   ShortCode = @ShortCode
               AND   IsActive  = 1
@@ -61,11 +57,9 @@ public sealed class UrlRepository : IUrlRepository
     {
         // TOP 1 with newest first keeps QuerySingleOrDefault from throwing when several active
         // entries share one hash.
-        const string sql = @"
+        const string sql = $@"
             SELECT TOP 1
-                    
-            Id, ShortCode, LongUrl, AndroidLongUrl, IosLongUrl, LongUrlHash, CreatedByUserId,
-            CreatedAtUtc, ExpiresAtUtc, IsActive, ClickCount, MaxClicks, LastAccessedUtc
+                    {UrlColumns}
             FROM    tbltinyUrls
             WHERE   LongUrlHash = @LongUrlHash
               AND   IsActive    = 1
